@@ -107,6 +107,7 @@ public class ProgramTests
         Assert.Equal(HttpStatusCode.OK, r.kod);
         Assert.Contains("\"basketID\":\"S2\",\"isVoid\":false", r.govde);
         Assert.Contains("\"paymentItems\":[{\"type\":1,\"amount\":1500},{\"type\":2,\"amount\":500}]", r.govde);
+        d.Dispose(); // ciktinin sonuna kadar okunmasi icin
         Assert.Contains("300 sendPayment 2/2: 1", d.Cikti);
     }
 
