@@ -87,8 +87,7 @@ namespace IntegrationHub
 
         public int sendBasket(string json)
         {
-            Dictionary<string, object> sepet = coz(json);
-            if (sepet == null) return 0;
+            Dictionary<string, object> sepet = js.Deserialize<Dictionary<string, object>>(json);
             lock (kilit)
             {
                 ArrayList satirlar = sepet.ContainsKey("items") ? sepet["items"] as ArrayList : null;
@@ -119,8 +118,7 @@ namespace IntegrationHub
 
         public int sendPayment(string json)
         {
-            Dictionary<string, object> odeme = coz(json);
-            if (odeme == null) return 0;
+            Dictionary<string, object> odeme = js.Deserialize<Dictionary<string, object>>(json);
             lock (kilit)
             {
                 if (acikSepet == null)
@@ -138,18 +136,6 @@ namespace IntegrationHub
                 if (odenen >= sepetToplami) bitir(3);
             }
             return 1;
-        }
-
-        private Dictionary<string, object> coz(string json)
-        {
-            try
-            {
-                return js.Deserialize<Dictionary<string, object>>(json);
-            }
-            catch (ArgumentException)
-            {
-                return null;
-            }
         }
 
         private static bool iptalMi(Dictionary<string, object> d)
