@@ -71,6 +71,7 @@ namespace QuareTec
 
             HttpListener dinle = new HttpListener();
             dinle.Prefixes.Add(dinleme);
+            dinle.IgnoreWriteExceptions = true;
             dinle.Start();
             Console.WriteLine("dinleniyor " + dinleme);
 
@@ -134,7 +135,8 @@ namespace QuareTec
                     string govde;
                     using (StreamReader sr = new StreamReader(ctx.Request.InputStream, Encoding.UTF8))
                         govde = sr.ReadToEnd();
-                    cikis = sepetGonder(govde);
+                    try { cikis = sepetGonder(govde); }
+                    catch (Exception) { cikis = "{\"status\":-1,\"message\":\"sepet bozuk\"}"; }
                     if (cikis.Length == 0)
                     {
                         kod = 504;

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Xunit;
@@ -74,6 +75,15 @@ public class ProgramTests
         var r = d.Cagir(HttpMethod.Get, "token/health");
         Assert.Equal(HttpStatusCode.OK, r.kod);
         Assert.Equal("{\"bagli\":1,\"mali_no\":\"BK00000001\",\"index\":0}", r.govde);
+        // Cevabi beklemeden baglantiyi kesen istemci dinleyiciyi dusurmez.
+        using (Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+        {
+            s.Connect("127.0.0.1", 18079);
+            s.LingerState = new LingerOption(true, 0);
+            s.Send(Encoding.ASCII.GetBytes("GET /token/health HTTP/1.1\r\nHost: 127.0.0.1:18079\r\n\r\n"));
+        }
+        Thread.Sleep(500);
+        Assert.Equal(HttpStatusCode.OK, d.Cagir(HttpMethod.Get, "token/health").kod);
     }
 
     [Fact]
@@ -150,10 +160,12 @@ public class ProgramTests
     }
 
     [Fact]
-    public void BosSepet()
+    public void BosVeBozukSepet()
     {
         using var d = new Dinleyici("0");
         Assert.Equal("{\"message\":\"sepet bos\"}", d.Cagir(HttpMethod.Post, "token/basket", "").govde);
+        Assert.Equal("{\"status\":-1,\"message\":\"sepet bozuk\"}",
+            d.Cagir(HttpMethod.Post, "token/basket", "{\"items\":[{\"name\":\"Su\",\"price\":1000}]}").govde);
     }
 
     [Fact]
