@@ -260,7 +260,7 @@ namespace QuareTec
                     Console.WriteLine("300 sendBasket: " + skod);
                     if (skod != 1) return "{\"status\":-1,\"message\":\"sepet yazilmadi\"}";
                     int bek = WaitHandle.WaitAny(new WaitHandle[] { sepetHazir, satisHazir }, 60000);
-                    if (bek == 258) return "{\"status\":-1,\"message\":\"300 TR sepet cevabi gelmedi\"}";
+                    if (bek == WaitHandle.WaitTimeout) return "{\"status\":-1,\"message\":\"300 TR sepet cevabi gelmedi\"}";
                     if (bek == 1) return satisJson;
                     Dictionary<string, object> sd = sepetDurumJson.StartsWith("{")
                         ? js.Deserialize<Dictionary<string, object>>(sepetDurumJson) : null;
@@ -281,7 +281,7 @@ namespace QuareTec
                         int kalan = (int)(sonZaman - DateTime.Now).TotalMilliseconds;
                         if (kalan <= 0) return "";
                         int pbek = WaitHandle.WaitAny(new WaitHandle[] { odemeHazir, satisHazir }, kalan);
-                        if (pbek == 258) return "";
+                        if (pbek == WaitHandle.WaitTimeout) return "";
                         if (pbek == 1) return satisJson;
                         Dictionary<string, object> od = odemeDurumJson.StartsWith("{")
                             ? js.Deserialize<Dictionary<string, object>>(odemeDurumJson) : null;
