@@ -48,7 +48,7 @@ namespace QuareTec
             Console.WriteLine("RenvirelOne Beko dinleyici (X30 TR index 0, 300 TR index 1). Sepet yalniz POST /token/basket ile gider.");
             communication = POSCommunication.getInstance("TOKEN FINTECH");
 
-            Thread nb = new Thread(new ThreadStart(callbackKur));
+            Thread nb = new Thread(callbackKur);
             nb.IsBackground = true;
             nb.Start();
 
@@ -56,7 +56,7 @@ namespace QuareTec
             {
                 Console.WriteLine("90 sn icinde mali kimlik gelmedi. Dinleyici acik, cihaz sonradan baglanabilir.");
             }
-            else if (bagli == 1 && cihazIndex == 0 || bagli == 1 && cihazIndex == 1)
+            else if (bagli == 1 && (cihazIndex == 0 || cihazIndex == 1))
             {
                 Console.WriteLine("mali no: " + maliNo);
                 Console.WriteLine("cihaz index: " + cihazIndex);
@@ -358,8 +358,8 @@ namespace QuareTec
 
         private static void callbackKur()
         {
-            communication.setDeviceStateCallback(new POSCommunication.DeviceStateCallback(cihazDurumu));
-            communication.setSerialInCallback(new POSCommunication.SerialInCallback(seriGeldi));
+            communication.setDeviceStateCallback(cihazDurumu);
+            communication.setSerialInCallback(seriGeldi);
         }
 
         private static void cihazDurumu(bool isConnected, string id)
