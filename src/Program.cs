@@ -48,9 +48,9 @@ namespace QuareTec
             Console.WriteLine("RenvirelOne Beko dinleyici (X30 TR index 0, 300 TR index 1). Sepet yalniz POST /token/basket ile gider.");
             communication = POSCommunication.getInstance("TOKEN FINTECH");
 
-            Thread nb = new Thread(callbackKur);
-            nb.IsBackground = true;
-            nb.Start();
+            Thread kurulum = new Thread(callbackKur);
+            kurulum.IsBackground = true;
+            kurulum.Start();
 
             if (!fiscalHazir.WaitOne(90000))
             {
